@@ -22,6 +22,7 @@ using System.Runtime.Remoting.Messaging;
 using System.Text;
 using System.Threading;
 using AWSConstants = Amazon.Runtime.ConstantClass;
+using S3Object = Amazon.Textract.Model.S3Object;
 
 namespace Simple.OCRProcess
 {
@@ -329,13 +330,17 @@ namespace Simple.OCRProcess
                         pages[x] = FileTypes.SetType(newSource, _pdf);
                         Diag.Verbose("Creating PDF " + pages[x]);
                         CreatePDF(imageName, pages[x], _blocks);
+                        // The split page is no longer listed, so it is removed here unless it is
+                        // the source or the PDF just made.
+                        if (newSource != source && newSource != pages[x])
+                            Files.Delete(newSource, true);
                     }
                     
                     if (imageName != newSource)
                         Files.Delete(imageName, true);
                 }
                 // A single page is not merged; its file is dest only if SplitFile returned dest
-                // itself, otherwise the cleanup loop below deletes it.
+                // itself, otherwise the cleanup loop below deletes it unless it is the source.
                 if (pages.Count() > 1)
                 {
                     Simple.FileFunctions.Diag.Verbose("Merging Pages to " + dest);
@@ -362,8 +367,8 @@ namespace Simple.OCRProcess
 
                 foreach (var page_dest in pages)
                 {
-                    // Removes split and per-page files, except the one that is dest.
-                    if(File.Exists(page_dest) && page_dest != dest)
+                    // Removes split and per-page files, except dest and the source itself.
+                    if(File.Exists(page_dest) && page_dest != dest && page_dest != source)
                         Files.Delete(page_dest, true, false, 100);
                 }
             }
@@ -379,7 +384,8 @@ namespace Simple.OCRProcess
             }
             else
             {
-                // Split pages are named after the source itself and are all deleted below.
+                // Split pages are named after the source itself and are deleted below; a one-page
+                // source is its own only page and is kept.
                 var pages = fc.SplitFile(source, Simple.FileFunctions.FileTypes.SetType(source, Simple.FileFunctions.FileTypes.GetFileExtension(source)));
                 for (var x = 0; x < pages.Length; x++)
                 {
@@ -394,7 +400,7 @@ namespace Simple.OCRProcess
                 }
                 foreach (var t in pages)
                 {
-                    if (File.Exists(t))
+                    if (File.Exists(t) && t != source)
                         Files.Delete(t, true, false, 100);
                 }
             }
