@@ -839,7 +839,7 @@ namespace Simple.OCRProcess
                 try
                 {
                     var value_block = Find_value_block(block, value_map);
-                    string key = Get_text(block, block_map);
+                    string key = Get_text(block, block_map).Trim();
                     string val = Get_text(value_block, block_map);
                     var key_name = key;
                     var counter = 1;

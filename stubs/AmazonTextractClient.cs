@@ -10,6 +10,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace Amazon.Textract
 {
@@ -110,12 +111,177 @@ namespace Amazon.Textract
         /// </summary>
         private static List<Block> Analyze(byte[] document, List<string> features, QueriesConfig queries)
         {
-            return Ocr(document).SelectMany(page => PageBlocks(page)).ToList();
+            var pages = Ocr(document);
+            var blocks = new List<Block>();
+            foreach (var page in pages)
+            {
+                blocks.AddRange(PageBlocks(page));
+                if (features != null && features.Contains(FeatureType.FORMS))
+                    blocks.AddRange(FormBlocks(page));
+                if (features != null && features.Contains(FeatureType.TABLES))
+                    blocks.AddRange(TableBlocks(page));
+            }
+            if (features != null && features.Contains(FeatureType.QUERIES))
+                blocks.AddRange(QueryBlocks(pages, queries));
+            return blocks;
         }
 
+        /// <summary>
+        /// One expense document a page: its form pairs as summary fields, and each table as a
+        /// group of line items whose first row names the types.
+        /// </summary>
         private static List<ExpenseDocument> AnalyzeExpense(byte[] document)
         {
-            throw new NotSupportedException("Expense analysis is not available.");
+            return Ocr(document).Select(page => new ExpenseDocument
+            {
+                SummaryFields = Pairs(page).Select(pair => Field(pair.Key, pair.Value)).ToList(),
+                LineItemGroups = Tables(page).Select(table => new LineItemGroup
+                {
+                    LineItems = table.Skip(1).Select(row => new LineItemFields
+                    {
+                        LineItemExpenseFields = row.Select((cell, column) => Field(table[0][column], cell)).ToList()
+                    }).ToList()
+                }).ToList(),
+                Blocks = PageBlocks(page).ToList()
+            }).ToList();
+        }
+
+        /// <summary>
+        /// The type is the label without ':', upper case, spaces as '_' (Unit Price: gives UNIT_PRICE).
+        /// </summary>
+        private static ExpenseField Field(List<Block> label, List<Block> value)
+        {
+            return new ExpenseField
+            {
+                Type = new ExpenseType { Text = Text(label).Replace(":", "").Trim().ToUpperInvariant().Replace(' ', '_') },
+                ValueDetection = new ExpenseDetection { Text = Text(value) }
+            };
+        }
+
+        private static string Text(List<Block> words)
+        {
+            return string.Join(" ", words.Select(w => w.Text));
+        }
+
+        private static float Confidence(List<Block> words)
+        {
+            return words.Select(w => w.Confidence ?? 0).DefaultIfEmpty(0).Average();
+        }
+
+        /// <summary>
+        /// A line with a word ending in ':' is a pair: the words up to that one are the key, the
+        /// rest the value.
+        /// </summary>
+        private static IEnumerable<(List<Block> Key, List<Block> Value)> Pairs(OcrPage page)
+        {
+            foreach (var line in page.Lines)
+            {
+                var end = line.Words.FindIndex(w => w.Text.EndsWith(":"));
+                if (end >= 0)
+                    yield return (line.Words.Take(end + 1).ToList(), line.Words.Skip(end + 1).ToList());
+            }
+        }
+
+        private static IEnumerable<Block> FormBlocks(OcrPage page)
+        {
+            foreach (var pair in Pairs(page))
+            {
+                var key = NewBlock(BlockType.KEY_VALUE_SET, page.Page.Page, null, Confidence(pair.Key));
+                var value = NewBlock(BlockType.KEY_VALUE_SET, page.Page.Page, null, Confidence(pair.Value));
+                key.EntityTypes.Add("KEY");
+                value.EntityTypes.Add("VALUE");
+                pair.Key.ForEach(w => AddChild(key, w));
+                pair.Value.ForEach(w => AddChild(value, w));
+                AddRelationship(key, RelationshipType.VALUE, value);
+                yield return key;
+                yield return value;
+            }
+        }
+
+        /// <summary>
+        /// A line's words split into cells where the gap between two words is wider than twice the
+        /// line's height; two or more consecutive lines with the same number (two or more) of
+        /// cells make a table. Each table is a list of rows, each row a list of cells' words.
+        /// </summary>
+        private static List<List<List<List<Block>>>> Tables(OcrPage page)
+        {
+            var tables = new List<List<List<List<Block>>>>();
+            List<List<List<Block>>> rows = null;
+            foreach (var line in page.Lines)
+            {
+                var cells = new List<List<Block>>();
+                var height = line.Line.Geometry.BoundingBox.Height.Value * page.Height;
+                float right = 0;
+                foreach (var word in line.Words)
+                {
+                    var box = word.Geometry.BoundingBox;
+                    if (cells.Count == 0 || (box.Left.Value - right) * page.Width > 2 * height)
+                        cells.Add(new List<Block>());
+                    cells.Last().Add(word);
+                    right = box.Left.Value + box.Width.Value;
+                }
+                if (rows != null && cells.Count == rows[0].Count)
+                {
+                    rows.Add(cells);
+                    continue;
+                }
+                if (rows != null && rows.Count >= 2)
+                    tables.Add(rows);
+                rows = cells.Count >= 2 ? new List<List<List<Block>>> { cells } : null;
+            }
+            if (rows != null && rows.Count >= 2)
+                tables.Add(rows);
+            return tables;
+        }
+
+        private static IEnumerable<Block> TableBlocks(OcrPage page)
+        {
+            foreach (var rows in Tables(page))
+            {
+                var table = NewBlock(BlockType.TABLE, page.Page.Page, null, null);
+                var cells = new List<Block>();
+                for (var row = 0; row < rows.Count; row++)
+                {
+                    for (var column = 0; column < rows[row].Count; column++)
+                    {
+                        var cell = NewBlock(BlockType.CELL, page.Page.Page, null, Confidence(rows[row][column]));
+                        cell.RowIndex = row + 1;
+                        cell.ColumnIndex = column + 1;
+                        rows[row][column].ForEach(w => AddChild(cell, w));
+                        AddChild(table, cell);
+                        cells.Add(cell);
+                    }
+                }
+                yield return table;
+                foreach (var cell in cells)
+                    yield return cell;
+            }
+        }
+
+        /// <summary>
+        /// A QUERY block a query. Its answer is the value of the form pair whose key words (case
+        /// ignored, ':' dropped) all occur in the question, the one with most key words winning.
+        /// </summary>
+        private static IEnumerable<Block> QueryBlocks(List<OcrPage> pages, QueriesConfig queries)
+        {
+            var pairs = pages.SelectMany(Pairs).ToList();
+            foreach (var query in queries.Queries)
+            {
+                var question = Regex.Split(query.Text.ToLowerInvariant(), @"\W+");
+                var best = pairs
+                    .Select(pair => new { pair.Value, Words = pair.Key.Select(w => w.Text.Replace(":", "").ToLowerInvariant()).Where(w => w.Length > 0).ToList() })
+                    .Where(pair => pair.Words.Count > 0 && pair.Words.All(question.Contains))
+                    .OrderByDescending(pair => pair.Words.Count)
+                    .FirstOrDefault();
+                var block = NewBlock(BlockType.QUERY, 1, null, null);
+                block.Query = query;
+                yield return block;
+                if (best == null)
+                    continue;
+                var answer = NewBlock(BlockType.QUERY_RESULT, 1, Text(best.Value), Confidence(best.Value));
+                AddRelationship(block, RelationshipType.ANSWER, answer);
+                yield return answer;
+            }
         }
 
         private static IEnumerable<Block> PageBlocks(OcrPage page)
