@@ -7,24 +7,11 @@ using Xunit;
 
 namespace Simple.OCRProcess.Tests
 {
-    public class LocalJobTests : IDisposable
+    public class LocalJobTests : JobTests
     {
-        private readonly string _folder = Path.Combine(Path.GetTempPath(), "ocr-test-" + Guid.NewGuid().ToString("N"));
-
-        public LocalJobTests()
-        {
-            Directory.CreateDirectory(_folder);
-            SimpleTextract.AWSBucket = "";
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(_folder, true);
-        }
-
         private string TwoPageScan()
         {
-            return Pages.Tiff(_folder, "scan.tif", new[] { "Alpha first page" }, new[] { "Bravo second page" });
+            return Pages.Tiff(Folder, "scan.tif", new[] { "Alpha first page" }, new[] { "Bravo second page" });
         }
 
         [Fact]
@@ -32,9 +19,9 @@ namespace Simple.OCRProcess.Tests
         {
             var scan = TwoPageScan();
 
-            Assert.Equal(0, Program.Main(new[] { "text", scan, Path.Combine(_folder, "scan.txt") }));
+            Assert.Equal(0, Program.Main(new[] { "text", scan, Path.Combine(Folder, "scan.txt") }));
 
-            var text = File.ReadAllText(Path.Combine(_folder, "scan.txt"));
+            var text = File.ReadAllText(Path.Combine(Folder, "scan.txt"));
             Assert.Matches(@"^Alpha first page\s*\fBravo second page$", text);
             Assert.True(File.Exists(scan));
         }
@@ -42,11 +29,11 @@ namespace Simple.OCRProcess.Tests
         [Fact]
         public void TextOfAOnePageScanWrittenBesideItKeepsTheSource()
         {
-            var scan = Pages.Tiff(_folder, "scan.tif", new[] { "Alpha first page" });
+            var scan = Pages.Tiff(Folder, "scan.tif", new[] { "Alpha first page" });
 
-            Assert.Equal(0, Program.Main(new[] { "text", scan, Path.Combine(_folder, "scan.txt") }));
+            Assert.Equal(0, Program.Main(new[] { "text", scan, Path.Combine(Folder, "scan.txt") }));
 
-            Assert.Equal("Alpha first page", File.ReadAllText(Path.Combine(_folder, "scan.txt")).Trim());
+            Assert.Equal("Alpha first page", File.ReadAllText(Path.Combine(Folder, "scan.txt")).Trim());
             Assert.True(File.Exists(scan));
         }
 
@@ -54,19 +41,19 @@ namespace Simple.OCRProcess.Tests
         public void SearchablePdfHoldsBothPagesAndLeavesNoPageFiles()
         {
             var scan = TwoPageScan();
-            var dest = Path.Combine(_folder, "out.pdf");
+            var dest = Path.Combine(Folder, "out.pdf");
 
             Assert.Equal(0, Program.Main(new[] { "text", scan, dest }));
 
             Assert.Equal(2, new FileClient().GetPageCount(dest));
             Assert.Matches(@"(?s)Alpha first page.*Bravo second page", Pages.PdfText(dest));
-            Assert.Equal(new[] { "out.pdf", "out.txt", "scan.tif" }, Directory.GetFiles(_folder).Select(Path.GetFileName).OrderBy(f => f));
+            Assert.Equal(new[] { "out.pdf", "out.txt", "scan.tif" }, Directory.GetFiles(Folder).Select(Path.GetFileName).OrderBy(f => f));
         }
 
         [Fact]
         public void GeometryGivesEachLineOnPageOneAndKeepsTheSource()
         {
-            var scan = Pages.Tiff(_folder, "scan.tif", new[] { "Alpha first line", "Bravo second line" });
+            var scan = Pages.Tiff(Folder, "scan.tif", new[] { "Alpha first line", "Bravo second line" });
 
             var blocks = JsonDocument.Parse(SimpleTextract.GetLineGeometryJson(scan)).RootElement.GetProperty("Blocks").EnumerateArray().ToList();
 

@@ -1,4 +1,5 @@
 using Simple.ImageEdit;
+using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -10,6 +11,26 @@ using Xunit;
 
 namespace Simple.OCRProcess.Tests
 {
+    /// <summary>
+    /// A test's own folder, and local mode unless the test sets a bucket.
+    /// </summary>
+    public abstract class JobTests : IDisposable
+    {
+        protected readonly string Folder = Path.Combine(Path.GetTempPath(), "ocr-test-" + Guid.NewGuid().ToString("N"));
+
+        protected JobTests()
+        {
+            Directory.CreateDirectory(Folder);
+            SimpleTextract.AWSBucket = "";
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(Folder, true);
+            SimpleTextract.AWSBucket = "";
+        }
+    }
+
     /// <summary>
     /// Draws test pages: black 24 pt text on white at 300 dpi, a line each; tabs put the parts of
     /// a line in columns far enough apart to read as table cells.

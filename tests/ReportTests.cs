@@ -8,21 +8,8 @@ using Xunit;
 
 namespace Simple.OCRProcess.Tests
 {
-    public class ReportTests : IDisposable
+    public class ReportTests : JobTests
     {
-        private readonly string _folder = Path.Combine(Path.GetTempPath(), "ocr-test-" + Guid.NewGuid().ToString("N"));
-
-        public ReportTests()
-        {
-            Directory.CreateDirectory(_folder);
-            SimpleTextract.AWSBucket = "";
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(_folder, true);
-        }
-
         internal static readonly string[] InvoicePage =
         {
             "Invoice Number: INV-2041",
@@ -35,8 +22,8 @@ namespace Simple.OCRProcess.Tests
 
         private string[] Run(params string[] args)
         {
-            var scan = Pages.Tiff(_folder, "scan.tif", InvoicePage);
-            var dest = Path.Combine(_folder, "report.txt");
+            var scan = Pages.Tiff(Folder, "scan.tif", InvoicePage);
+            var dest = Path.Combine(Folder, "report.txt");
             Assert.Equal(0, Program.Main(new[] { args[0], scan, dest }.Concat(args.Skip(1)).ToArray()));
             return File.ReadAllLines(dest);
         }
