@@ -1326,10 +1326,10 @@ namespace Simple.OCRProcess
             AmazonS3Client s3 = new AmazonS3Client();
 
 
-            // The key is the prefix plus the bare file name, so two concurrent runs on files with
-            // the same name share one S3 object. AWSSubfolder keeps its leading '/', giving keys
-            // such as "/scans/a.tif".
-            string key = prefix + System.IO.Path.GetFileName(localFile);
+            // The key is the prefix as a folder plus the bare file name, so two concurrent runs on
+            // files with the same name share one S3 object. AWSSubfolder keeps its leading '/',
+            // giving keys such as "/scans/a.tif".
+            string key = (string.IsNullOrEmpty(prefix) ? "" : prefix.TrimEnd('/') + "/") + System.IO.Path.GetFileName(localFile);
             Diag.Verbose("Uploading " + localFile + " to bucket " + bucket + " folder " + prefix);
             UploadToBucket(localFile, bucket, key, s3);
             Diag.Verbose($"Starting job type {type}");

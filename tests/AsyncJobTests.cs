@@ -29,13 +29,14 @@ namespace Simple.OCRProcess.Tests
         }
 
         [Fact]
-        public void TextOfATwoPagePdfGoesThroughTheBucketAndLeavesItEmpty()
+        public void TextOfATwoPagePdfGoesThroughTheBucketFolderAndLeavesItEmpty()
         {
             SimpleTextract.TextractFile(TwoPagePdf(), Path.Combine(Folder, "out.txt"));
 
             Assert.Matches(@"^Alpha first page\s*\fBravo second page$", File.ReadAllText(Path.Combine(Folder, "out.txt")));
             Assert.Equal("/incoming", SimpleTextract.AWSSubfolder);
             Assert.Equal(0, _s3.ObjectCount());
+            Assert.Contains("incoming/scan.pdf", _s3.KeysEverStored());
         }
 
         [Fact]

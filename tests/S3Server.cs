@@ -1,7 +1,9 @@
 using Amazon.S3;
 using Amazon.S3.Model;
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -10,7 +12,7 @@ namespace Simple.OCRProcess.Tests
 {
     /// <summary>
     /// A moto S3 server on a free loopback port for the async tests, with the environment that
-    /// points the AWS clients at it and an empty bucket.
+    /// points the AWS clients at it and an empty bucket that keeps the versions of deleted objects.
     /// </summary>
     public sealed class S3Server : IDisposable
     {
@@ -53,7 +55,16 @@ namespace Simple.OCRProcess.Tests
                 }
             }
             using (var s3 = new AmazonS3Client())
+            {
                 s3.PutBucketAsync(Bucket).Wait();
+                s3.PutBucketVersioningAsync(new PutBucketVersioningRequest { BucketName = Bucket, VersioningConfig = new S3BucketVersioningConfig { Status = VersionStatus.Enabled } }).Wait();
+            }
+        }
+
+        public List<string> KeysEverStored()
+        {
+            using (var s3 = new AmazonS3Client())
+                return (s3.ListVersionsAsync(Bucket).Result.Versions ?? new List<S3ObjectVersion>()).Select(v => v.Key).ToList();
         }
 
         public int ObjectCount()
