@@ -46,10 +46,10 @@ namespace Simple.ImageEdit
                     File.Move(baseName + ".tif", dest);
                 return;
             }
-            var frames = ReadFrames(source, false);
+            var frames = ReadFrames(source, page - 1);
             try
             {
-                WriteTiff(dest, new[] { frames[page - 1] });
+                WriteTiff(dest, frames);
             }
             finally
             {
@@ -89,7 +89,7 @@ namespace Simple.ImageEdit
                 }
                 return pages;
             }
-            var frames = ReadFrames(source, false);
+            var frames = ReadFrames(source, null);
             try
             {
                 for (var x = 0; x < count; x++)
@@ -130,7 +130,7 @@ namespace Simple.ImageEdit
                 try
                 {
                     foreach (var file in files)
-                        frames.AddRange(ReadFrames(file, false));
+                        frames.AddRange(ReadFrames(file, null));
                     WriteTiff(dest, frames);
                 }
                 finally
@@ -156,7 +156,7 @@ namespace Simple.ImageEdit
         public void ExportFile(string source, string dest, bool overwrite, bool firstPageOnly)
         {
             CheckDest(dest, overwrite);
-            var frames = ReadFrames(source, firstPageOnly);
+            var frames = ReadFrames(source, firstPageOnly ? 0 : (int?)null);
             try
             {
                 using (var doc = new PdfDocument())
@@ -192,18 +192,18 @@ namespace Simple.ImageEdit
         }
 
         /// <summary>
-        /// Copies of the frames of an image file, each with its resolution (DefaultDpi where none
-        /// is recorded).
+        /// Copies of the frames of an image file, or of the one frame page (0-based), each with its
+        /// resolution (DefaultDpi where none is recorded).
         /// </summary>
-        private static List<Bitmap> ReadFrames(string fileName, bool firstOnly)
+        private static List<Bitmap> ReadFrames(string fileName, int? page)
         {
             var frames = new List<Bitmap>();
             using (var image = Image.FromFile(fileName))
             {
-                var count = firstOnly ? 1 : image.GetFrameCount(FrameDimension.Page);
+                var last = page ?? image.GetFrameCount(FrameDimension.Page) - 1;
                 var dpi = Array.IndexOf(image.PropertyIdList, 0x011A) >= 0 && image.HorizontalResolution > 0
                     ? image.HorizontalResolution : DefaultDpi;
-                for (var x = 0; x < count; x++)
+                for (var x = page ?? 0; x <= last; x++)
                 {
                     image.SelectActiveFrame(FrameDimension.Page, x);
                     var frame = new Bitmap(image);

@@ -111,17 +111,18 @@ namespace Amazon.Textract
         /// </summary>
         private static List<Block> Analyze(byte[] document, List<string> features, QueriesConfig queries)
         {
+            features = features ?? new List<string>();
             var pages = Ocr(document);
             var blocks = new List<Block>();
             foreach (var page in pages)
             {
                 blocks.AddRange(PageBlocks(page));
-                if (features != null && features.Contains(FeatureType.FORMS))
+                if (features.Contains(FeatureType.FORMS))
                     blocks.AddRange(FormBlocks(page));
-                if (features != null && features.Contains(FeatureType.TABLES))
+                if (features.Contains(FeatureType.TABLES))
                     blocks.AddRange(TableBlocks(page));
             }
-            if (features != null && features.Contains(FeatureType.QUERIES))
+            if (features.Contains(FeatureType.QUERIES))
                 blocks.AddRange(QueryBlocks(pages, queries));
             return blocks;
         }
