@@ -116,12 +116,17 @@ namespace Simple.OCRProcess
             // first page as a TIFF.
             if (string.IsNullOrEmpty(AWSBucket)) //Local Textract, and single page source is not a TIFF. 
                 textractSource = GetTiff(source);
-            Dictionary<string, string> keyValues = ReadInvoice(textractSource);
-            WriteValues(dest, keyValues);
-            // If ReadInvoice or WriteValues throws, this cleanup is skipped and the temporary TIFF
-            // remains.
-            if (textractSource != source)
-                Files.Delete(textractSource, true);
+            // try/finally removes the temporary TIFF even when ReadInvoice or WriteValues throws.
+            try
+            {
+                Dictionary<string, string> keyValues = ReadInvoice(textractSource);
+                WriteValues(dest, keyValues);
+            }
+            finally
+            {
+                if (textractSource != source)
+                    Files.Delete(textractSource, true);
+            }
         }
 
         public static void TextractQueries(string source, string dest, IList<CloudOcrQuery> queries)
@@ -284,10 +289,10 @@ namespace Simple.OCRProcess
                 if (readTables)
                 {
                     // With tables requested, the async path writes the key-value report format
-                    // instead of plain text, using only TextTables analysis since readForms is
-                    // false.
+                    // instead of plain text to the text file beside dest, using only TextTables
+                    // analysis since readForms is false.
                     var keyValues = Get_kv_map(source, false, readTables);
-                    WriteValues(dest, keyValues, false, readTables);
+                    WriteValues(Simple.FileFunctions.FileTypes.SetType(dest, _txt), keyValues, false, readTables);
                 }
                 else
                 {
@@ -448,10 +453,10 @@ namespace Simple.OCRProcess
                 }
                 return nSource;
             }
-            catch
+            catch (Exception ex)
             {
-                // Any conversion error gives an empty string instead of an exception.
-                return string.Empty;
+                // A conversion error is passed on, so no caller goes on without a TIFF.
+                throw new InvalidOperationException("Cannot convert " + fileName + " to TIFF.", ex);
             }
         }
 
@@ -480,10 +485,8 @@ namespace Simple.OCRProcess
             }
             catch (Exception ex)
             {
-                // A failed request gives one block holding the error message. Get_Text returns the
-                // text of a single block directly, so the message ends up as the page text.
-                _blocks = new List<Amazon.Textract.Model.Block>();
-                _blocks.Add(new Amazon.Textract.Model.Block { Text = ex.Message });
+                // A failed request is passed on, so its message never stands in for the page text.
+                throw new InvalidOperationException("Text detection failed on " + fileName + ".", ex);
             }
             return _blocks;
         }
@@ -492,8 +495,8 @@ namespace Simple.OCRProcess
         {
             if (blocks == null)
                 return " " + Environment.NewLine;
-            // A single block is assumed to be the error placeholder from Get_Blocks; a real
-            // one-block result would lose its structure here.
+            // A single block gives its own text; a real one-block result would lose its structure
+            // here.
             if(blocks.Count == 1)
                 return blocks[0].Text;
             return Get_All_Text(pageBreak, blocks);
@@ -1271,6 +1274,7 @@ namespace Simple.OCRProcess
                     if (fontSize < 3)
                         break;
                     fontSize -= 1;
+                    fnt.Dispose();
                     fnt = new System.Drawing.Font(PDFFont, fontSize);
                     sWidth = GetTextSize(text, fnt).Width;
                 }
@@ -1284,10 +1288,12 @@ namespace Simple.OCRProcess
                 while (sWidth < bbWidth)
                 {
                     fontSize += 1;
+                    fnt.Dispose();
                     fnt = new System.Drawing.Font(PDFFont, fontSize);
                     sWidth = GetTextSize(text, fnt).Width;
                 }
             }
+            fnt.Dispose();
             return fontSize;
         }
 
@@ -1295,10 +1301,12 @@ namespace Simple.OCRProcess
         {
             // MeasureString reports in pixels at the bitmap's resolution, while the widths it is
             // compared against are in PDF points.
-            System.Drawing.Image fakeImage = new Bitmap(1, 1); //As we cannot use CreateGraphics() without a control, we need to use an Image object to be able to use MeasureString()
-            System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(fakeImage);
-            System.Drawing.SizeF textSize = graphics.MeasureString(text, font);
-            return textSize;
+            using (System.Drawing.Image fakeImage = new Bitmap(1, 1)) //As we cannot use CreateGraphics() without a control, we need to use an Image object to be able to use MeasureString()
+            using (System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(fakeImage))
+            {
+                System.Drawing.SizeF textSize = graphics.MeasureString(text, font);
+                return textSize;
+            }
         }
 
         /// <summary>
@@ -1332,16 +1340,22 @@ namespace Simple.OCRProcess
             string key = (string.IsNullOrEmpty(prefix) ? "" : prefix.TrimEnd('/') + "/") + System.IO.Path.GetFileName(localFile);
             Diag.Verbose("Uploading " + localFile + " to bucket " + bucket + " folder " + prefix);
             UploadToBucket(localFile, bucket, key, s3);
-            Diag.Verbose($"Starting job type {type}");
-            string jobId = StartJob(textract, bucket, key, type, queries);
-            Diag.Verbose("Waiting for job " + jobId + " to finish");
-            var resultBlocks = PollJob(textract, jobId, type);
-
-            Diag.Verbose("Deleting file from bucket");
-            // The uploaded object is removed only after polling finishes; if StartJob or PollJob
-            // throws, the object stays in the bucket under this key.
-            s3.DeleteObjectAsync(bucket, key).Wait();
-            return resultBlocks;
+            try
+            {
+                Diag.Verbose($"Starting job type {type}");
+                string jobId = StartJob(textract, bucket, key, type, queries);
+                Diag.Verbose("Waiting for job " + jobId + " to finish");
+                return PollJob(textract, jobId, type);
+            }
+            finally
+            {
+                Diag.Verbose("Deleting file from bucket");
+                // The uploaded object is removed and the clients released even when StartJob or
+                // PollJob throws.
+                s3.DeleteObjectAsync(bucket, key).Wait();
+                s3.Dispose();
+                textract.Dispose();
+            }
         }
 
         private static void UploadToBucket(string localFile, string bucket, string key, AmazonS3Client s3)
@@ -1488,6 +1502,9 @@ namespace Simple.OCRProcess
                         {
                             accumulatedBlocks.AddRange(response.Blocks);
                             firstPage = false;
+                            ResponseXML = System.Text.Json.JsonSerializer.Serialize(
+                                response,
+                                new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
                         }
                         paginationToken = response.NextToken;
                         break;
@@ -1502,11 +1519,12 @@ namespace Simple.OCRProcess
                         if (response.ExpenseDocuments != null)
                         {
                             firstPage = false;
-                            // Each expense page replaces _expenses rather than appending, so after
-                            // a multi-page result only the last page's ExpenseDocuments remain for
-                            // ReadInvoice to walk, while accumulatedBlocks holds the blocks of
-                            // every page.
-                            _expenses = response.ExpenseDocuments;
+                            // The first result page starts _expenses and each later one appends,
+                            // so ReadInvoice walks the ExpenseDocuments of every page, as
+                            // accumulatedBlocks holds their blocks.
+                            if (string.IsNullOrEmpty(paginationToken))
+                                _expenses = new List<Amazon.Textract.Model.ExpenseDocument>();
+                            _expenses.AddRange(response.ExpenseDocuments);
                             ResponseXML = System.Text.Json.JsonSerializer.Serialize(
                                 response,
                                 new System.Text.Json.JsonSerializerOptions { WriteIndented = true });

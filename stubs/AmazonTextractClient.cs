@@ -14,9 +14,16 @@ using System.Text.RegularExpressions;
 
 namespace Amazon.Textract
 {
-    public class AmazonTextractClient
+    public class AmazonTextractClient : IDisposable
     {
         private static readonly Dictionary<string, object> Jobs = new Dictionary<string, object>();
+
+        /// <summary>
+        /// Nothing to release: the jobs' results stay for later Get calls.
+        /// </summary>
+        public void Dispose()
+        {
+        }
 
         private class OcrLine
         {
@@ -72,9 +79,18 @@ namespace Amazon.Textract
             return new GetDocumentAnalysisResponse { Blocks = (List<Block>)GetJob(request) };
         }
 
+        /// <summary>
+        /// One expense document a result page; NextToken names the next one.
+        /// </summary>
         public GetExpenseAnalysisResponse GetExpenseAnalysis(GetExpenseAnalysisRequest request)
         {
-            return new GetExpenseAnalysisResponse { ExpenseDocuments = (List<ExpenseDocument>)GetJob(request) };
+            var documents = (List<ExpenseDocument>)GetJob(request);
+            var index = string.IsNullOrEmpty(request.NextToken) ? 0 : int.Parse(request.NextToken);
+            return new GetExpenseAnalysisResponse
+            {
+                ExpenseDocuments = documents.Skip(index).Take(1).ToList(),
+                NextToken = index + 1 < documents.Count ? (index + 1).ToString() : null
+            };
         }
 
         private static byte[] ReadObject(DocumentLocation location)

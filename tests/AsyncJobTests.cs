@@ -51,6 +51,17 @@ namespace Simple.OCRProcess.Tests
         }
 
         [Fact]
+        public void TextWithTablesToAPdfKeepsTheReportBesideIt()
+        {
+            var dest = Path.Combine(Folder, "out.pdf");
+
+            SimpleTextract.TextractFile(Pages.Pdf(Folder, "scan.pdf", ReportTests.InvoicePage), dest, "", true);
+
+            Assert.Equal(1, new FileClient().GetPageCount(dest));
+            Assert.Contains("Blue pens|10|1.25|12.50~", Report("out.txt"));
+        }
+
+        [Fact]
         public void FormReportWithTables()
         {
             SimpleTextract.TextractForm(Pages.Pdf(Folder, "scan.pdf", ReportTests.InvoicePage), Path.Combine(Folder, "form.txt"), true);
@@ -61,12 +72,13 @@ namespace Simple.OCRProcess.Tests
         }
 
         [Fact]
-        public void InvoiceReport()
+        public void InvoiceReportOfTwoPages()
         {
-            SimpleTextract.TextractInvoice(Pages.Tiff(Folder, "scan.tif", ReportTests.InvoicePage), Path.Combine(Folder, "invoice.txt"));
+            SimpleTextract.TextractInvoice(Pages.Tiff(Folder, "scan.tif", ReportTests.InvoicePage, new[] { "Due Date: 2027-01-15" }), Path.Combine(Folder, "invoice.txt"));
 
             var report = Report("invoice.txt");
             Assert.Contains("INVOICE_NUMBER~INV-2041", report);
+            Assert.Contains("DUE_DATE~2027-01-15", report);
             Assert.Contains("LINETABLE~1|10||Blue pens|1.25|12.50~2|4||Red folders|2.00|8.00", report);
         }
 
