@@ -383,8 +383,8 @@ namespace Amazon.Textract
                 var line = page.Lines.Last();
                 line.Words.Add(word);
                 AddChild(line.Line, word);
-                line.Line.Text = string.Join(" ", line.Words.Select(w => w.Text));
-                line.Line.Confidence = line.Words.Average(w => w.Confidence);
+                line.Line.Text = Text(line.Words);
+                line.Line.Confidence = Confidence(line.Words);
                 line.Line.Geometry = Union(line.Words);
             }
             return pages;
