@@ -34,7 +34,7 @@ namespace Simple.OCRProcess
         private const string _pdf = "pdf";
         private static  List<Amazon.Textract.Model.Block> _blocks = null;
         private static List<Amazon.Textract.Model.ExpenseDocument> _expenses = null;
-        private static string ResponseXML = string.Empty;
+        private static string ResponseJson = string.Empty;
         public static List<LineItem> LineItems = new List<LineItem>();
         public static string rowDelimiter = "~";
         public static string colDelimiter = "|";
@@ -161,10 +161,10 @@ namespace Simple.OCRProcess
             var keyValues = new Dictionary<string, string>();
             if (queries == null || queries.Count == 0)
             {
-                // No queries means no request at all; _blocks and ResponseXML are cleared so
+                // No queries means no request at all; _blocks and ResponseJson are cleared so
                 // WriteValues does not print text or JSON left from an earlier document.
                 _blocks = new List<Amazon.Textract.Model.Block>();
-                ResponseXML = string.Empty;
+                ResponseJson = string.Empty;
                 return keyValues;
             }
 
@@ -215,10 +215,10 @@ namespace Simple.OCRProcess
                 QueriesConfig = config
             };
             var response = textract.AnalyzeDocument(request);
-            // Capturing JSON only on the first call keeps ResponseXML matched to the _blocks kept
+            // Capturing JSON only on the first call keeps ResponseJson matched to the _blocks kept
             // by Get_query_map.
             if (captureJson)
-                ResponseXML = response.ToString();
+                ResponseJson = response.ToString();
             return response.Blocks;
         }
 
@@ -654,7 +654,7 @@ namespace Simple.OCRProcess
                 request.FeatureTypes.Add(FeatureType.FORMS);
 
             var awsResponse = textract.AnalyzeDocument(request);
-            ResponseXML = awsResponse.ToString();
+            ResponseJson = awsResponse.ToString();
             return awsResponse.Blocks;
         }
 
@@ -672,7 +672,7 @@ namespace Simple.OCRProcess
                 var request = new AnalyzeExpenseRequest { Document = new Document { Bytes = stream } };
 
                 var awsResponse = textract.AnalyzeExpense(request);
-                ResponseXML = awsResponse.ToString();
+                ResponseJson = awsResponse.ToString();
                 _expenses = awsResponse.ExpenseDocuments;
             }
             else
@@ -936,7 +936,7 @@ namespace Simple.OCRProcess
                 {
                     writer.WriteLine("JSON DATA");
                     writer.WriteLine("");
-                    writer.WriteLine(ResponseXML);
+                    writer.WriteLine(ResponseJson);
                 }
             }
         }
@@ -1502,7 +1502,7 @@ namespace Simple.OCRProcess
                         {
                             accumulatedBlocks.AddRange(response.Blocks);
                             firstPage = false;
-                            ResponseXML = System.Text.Json.JsonSerializer.Serialize(
+                            ResponseJson = System.Text.Json.JsonSerializer.Serialize(
                                 response,
                                 new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
                         }
@@ -1525,7 +1525,7 @@ namespace Simple.OCRProcess
                             if (string.IsNullOrEmpty(paginationToken))
                                 _expenses = new List<Amazon.Textract.Model.ExpenseDocument>();
                             _expenses.AddRange(response.ExpenseDocuments);
-                            ResponseXML = System.Text.Json.JsonSerializer.Serialize(
+                            ResponseJson = System.Text.Json.JsonSerializer.Serialize(
                                 response,
                                 new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
                             foreach (var expenseDoc in response.ExpenseDocuments)
