@@ -505,7 +505,7 @@ namespace Simple.OCRProcess
         private static string Get_All_Text(string pageBreak, List<Amazon.Textract.Model.Block> blocks)
         {
             string all_text = string.Empty;
-            float last_page = 0;
+            float last_top = 0;
             if (blocks != null)
             {
                 foreach (var block in blocks)
@@ -534,14 +534,14 @@ namespace Simple.OCRProcess
                                     // Top is a 0–1 fraction of the page height. A child starting
                                     // more than 1% below the previous one begins a new output
                                     // line; for example Top 0.120 after 0.105 adds a newline.
-                                    if (result.Geometry.BoundingBox.Top - last_page > .01)
+                                    if (result.Geometry.BoundingBox.Top - last_top > .01)
                                     {
                                         all_text += Environment.NewLine;
                                     }
-                                    // last_page is not reset when a new page starts, so the first
+                                    // last_top is not reset when a new page starts, so the first
                                     // line of a later page that sits higher than the last line of
                                     // the previous page gets no extra newline.
-                                    last_page = (float)result.Geometry.BoundingBox.Top;
+                                    last_top = (float)result.Geometry.BoundingBox.Top;
                                     all_text += Get_text(result, blocks);
                                 }
                             }
@@ -1079,12 +1079,12 @@ namespace Simple.OCRProcess
                                     // 0.0005) = 110.
                                     var factor = 100 * (1 + 200 * (word.Geometry.BoundingBox.Width.Value / actualSize.X));
                                     var wordLoc = new PdfPoint(word.Geometry.BoundingBox.Left.Value * page.MediaBox.Width, fontV + (1 - word.Geometry.BoundingBox.Top.Value) * page.MediaBox.Height);
-                                    var array = new PdfTextLine(sfont, fontSize, text, wordLoc, color, color, page.MediaBox.Width * word.Geometry.BoundingBox.Width.Value);
+                                    var textLine = new PdfTextLine(sfont, fontSize, text, wordLoc, color, color, page.MediaBox.Width * word.Geometry.BoundingBox.Width.Value);
                                     // Invisible render mode keeps the page image unchanged while
                                     // making the words selectable and searchable.
-                                    array.RenderMode = PdfTextRenderMode.Invisible;
-                                    array.HorizontalScaling = factor;
-                                    page.DrawingList.Add(array);
+                                    textLine.RenderMode = PdfTextRenderMode.Invisible;
+                                    textLine.HorizontalScaling = factor;
+                                    page.DrawingList.Add(textLine);
                                 }
                                 catch (Exception ex)
                                 {
