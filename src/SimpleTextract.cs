@@ -528,7 +528,7 @@ namespace Simple.OCRProcess
                             {
                                 foreach (var child_id in relation.Ids)
                                 {
-                                    var result = (blocks.FirstOrDefault(x => x.Id == child_id));
+                                    var result = blocks.FirstOrDefault(x => x.Id == child_id);
                                     if (result == null || result.Geometry == null || result.Geometry.BoundingBox == null) 
                                         continue;
                                     // Top is a 0–1 fraction of the page height. A child starting
@@ -570,7 +570,7 @@ namespace Simple.OCRProcess
                             {
                                 // First throws if a child id is missing from the list; callers in
                                 // Get_kv_relationship catch this per key.
-                                Amazon.Textract.Model.Block word = (block_map.First(x => x.Id == child_id));
+                                Amazon.Textract.Model.Block word = block_map.First(x => x.Id == child_id);
                                 if (word.BlockType == "WORD")
                                     text = text + word.Text + " ";
                                 if (word.BlockType == "SELECTION_ELEMENT")
@@ -787,7 +787,7 @@ namespace Simple.OCRProcess
         {
             if (string.IsNullOrEmpty(AWSBucket))
             {
-                _blocks = (ReadForm(fileName, readTables, readForms));
+                _blocks = ReadForm(fileName, readTables, readForms);
             }
             else
             {
@@ -875,8 +875,7 @@ namespace Simple.OCRProcess
                 {
                     foreach (string value_id in relationship.Ids)
                     {
-                        Amazon.Textract.Model.Block value_block = (value_map.First(x => x.Id == value_id));
-                        return value_block;
+                        return value_map.First(x => x.Id == value_id);
                     }
                 }
             }
@@ -949,7 +948,6 @@ namespace Simple.OCRProcess
         {
             if (!FileTypes.IsPDF(sourcePdf))
             {
-                var fc = new ImageEdit.FileClient();
                 // A non-PDF source is exported next to itself with a .pdf extension, and that file
                 // is not deleted afterwards.
                 fc.ExportFile(sourcePdf, FileTypes.SetType(sourcePdf, _pdf), true, false);
@@ -988,7 +986,6 @@ namespace Simple.OCRProcess
         private static void CreatePDF(string source, string dest, List<Amazon.Textract.Model.Block> blocks)
         {
             string oText = string.Empty;
-            float top = 0;
             
             if (!string.IsNullOrEmpty(Simple.OCRProcess.Properties.Settings.Default.Font))
                 PDFFont = Simple.OCRProcess.Properties.Settings.Default.Font;
@@ -1015,10 +1012,7 @@ namespace Simple.OCRProcess
                                 {
                                     foreach (var child_id in relation.Ids)
                                     {
-                                        var result = (blocks.First(x => x.Id == child_id));
-                                        // The cast to int truncates a 0–1 fraction, so top is 0
-                                        // for every block except one sitting exactly at 1.
-                                        top = (int)result.Geometry.BoundingBox.Top.Value;
+                                        var result = blocks.First(x => x.Id == child_id);
                                         oText = Get_text(result, blocks);
                                         var newFont = doc.Resources.Fonts.Get(font);
                                         var tsize = CalculateFontSize(oText, newPage.MediaBox.Width * result.Geometry.BoundingBox.Width.Value,
@@ -1048,7 +1042,6 @@ namespace Simple.OCRProcess
             // line up roughly with the printed ones.
             var fontV = -.5 * size.Height;
 
-            Amazon.Textract.Model.Block word = new Amazon.Textract.Model.Block();
             if (result.Relationships.Count > 0)
             {
                 foreach (Amazon.Textract.Model.Relationship relationship in result.Relationships)
@@ -1058,7 +1051,7 @@ namespace Simple.OCRProcess
                         foreach (string child_id in relationship.Ids)
                         {
                             var text = string.Empty;
-                            word = (block_map.First(x => x.Id == child_id));
+                            var word = block_map.First(x => x.Id == child_id);
                             if (word.BlockType == Amazon.Textract.BlockType.WORD)
                                 text = word.Text;
                             if (word.BlockType == Amazon.Textract.BlockType.SELECTION_ELEMENT)
@@ -1304,8 +1297,7 @@ namespace Simple.OCRProcess
             using (System.Drawing.Image fakeImage = new Bitmap(1, 1)) //As we cannot use CreateGraphics() without a control, we need to use an Image object to be able to use MeasureString()
             using (System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(fakeImage))
             {
-                System.Drawing.SizeF textSize = graphics.MeasureString(text, font);
-                return textSize;
+                return graphics.MeasureString(text, font);
             }
         }
 
