@@ -205,8 +205,8 @@ namespace Simple.OCRProcess
 
         private static List<Amazon.Textract.Model.Block> ReadQueries(string fileName, QueriesConfig config, bool captureJson)
         {
-            byte[] resultBytes = File.ReadAllBytes(fileName);
-            var stream = new MemoryStream(resultBytes);
+            byte[] documentBytes = File.ReadAllBytes(fileName);
+            var stream = new MemoryStream(documentBytes);
             var textract = new AmazonTextractClient();
             var request = new AnalyzeDocumentRequest
             {
@@ -442,16 +442,16 @@ namespace Simple.OCRProcess
         {
             try
             {
-                var nSource = fileName;
+                var tiffName = fileName;
                 // A TIFF with one page is returned as is. Anything else is rendered, first page
                 // only, into a new temporary TIFF that the caller must delete when the returned
                 // name differs from the input.
                 if(!FileTypes.IsTIFF(fileName) || fc.GetPageCount(fileName) > 1)
                 {
-                    nSource = Files.TempFileExt("tif", "Contoso Labs");
-                    fc.SaveTiffPage(fileName, nSource);
+                    tiffName = Files.TempFileExt("tif", "Contoso Labs");
+                    fc.SaveTiffPage(fileName, tiffName);
                 }
-                return nSource;
+                return tiffName;
             }
             catch (Exception ex)
             {
@@ -462,8 +462,8 @@ namespace Simple.OCRProcess
 
         private static List<Amazon.Textract.Model.Block> Get_Blocks(string fileName, string pageBreak)
         {
-            byte[] resultBytes = System.IO.File.ReadAllBytes(fileName);
-            var stream = new MemoryStream(resultBytes);
+            byte[] documentBytes = System.IO.File.ReadAllBytes(fileName);
+            var stream = new MemoryStream(documentBytes);
 
             AmazonTextractClient textract = new AmazonTextractClient();
 
@@ -639,8 +639,8 @@ namespace Simple.OCRProcess
         private static List<Amazon.Textract.Model.Block> ReadForm(string fileName, bool readTables, bool readForms = true)
         {
             Simple.FileFunctions.Diag.Verbose($"Reading {fileName} in Asynchronous mode. FORMS: {readForms} TABLES: {readTables}");
-            byte[] resultBytes = File.ReadAllBytes(fileName);
-            var stream = new MemoryStream(resultBytes);
+            byte[] documentBytes = File.ReadAllBytes(fileName);
+            var stream = new MemoryStream(documentBytes);
             var textract = new AmazonTextractClient();
 
             var request = new AnalyzeDocumentRequest { Document = new Document { Bytes = stream } };
@@ -665,8 +665,8 @@ namespace Simple.OCRProcess
         {
             if (string.IsNullOrEmpty(AWSBucket))
             {
-                byte[] resultBytes = File.ReadAllBytes(fileName);
-                var stream = new MemoryStream(resultBytes);
+                byte[] documentBytes = File.ReadAllBytes(fileName);
+                var stream = new MemoryStream(documentBytes);
                 var textract = new AmazonTextractClient();
 
                 var request = new AnalyzeExpenseRequest { Document = new Document { Bytes = stream } };
