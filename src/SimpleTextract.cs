@@ -1510,12 +1510,12 @@ namespace Simple.OCRProcess
                         });
                         if (response.ExpenseDocuments != null)
                         {
-                            firstPage = false;
                             // The first result page starts _expenses and each later one appends,
                             // so ReadInvoice walks the ExpenseDocuments of every page, as
                             // accumulatedBlocks holds their blocks.
-                            if (string.IsNullOrEmpty(paginationToken))
+                            if (firstPage)
                                 _expenses = new List<Amazon.Textract.Model.ExpenseDocument>();
+                            firstPage = false;
                             _expenses.AddRange(response.ExpenseDocuments);
                             ResponseJson = System.Text.Json.JsonSerializer.Serialize(
                                 response,
